@@ -208,10 +208,7 @@ namespace MiteDor
 
             rdtSequence = 0;
 
-            // RunWorkerAsync throws if the worker is still running, so a worker left from the
-            // previous stream is reused instead of started again.
-            if (!bckgndNetData.IsBusy)
-                bckgndNetData.RunWorkerAsync();
+            startUdpWorker();
 
             // Set after the worker starts, so the first frames read before this point may still be
             // scaled as gage counts.
@@ -237,8 +234,7 @@ namespace MiteDor
 
                 rdtSequence = 0;
 
-                if (!bckgndNetData.IsBusy)
-                    bckgndNetData.RunWorkerAsync();
+                startUdpWorker();
 
                 ftData = false;
             }
@@ -278,6 +274,21 @@ namespace MiteDor
                     bckgndNetData.RunWorkerAsync();
                 ftData = false;
             }
+        }
+
+        // Starts the worker of a stream on the UDP path. A cancelled worker stays busy for a moment
+        // and ends its loop at once, so a worker still busy from the previous stream is replaced by
+        // a new one rather than reused.
+        private void startUdpWorker()
+        {
+            if (bckgndNetData.IsBusy)
+            {
+                bckgndNetData = new BackgroundWorker();
+                bckgndNetData.WorkerSupportsCancellation = true;
+                bckgndNetData.WorkerReportsProgress = true;
+                bckgndNetData.DoWork += bckgndNetData_DoWork;
+            }
+            bckgndNetData.RunWorkerAsync();
         }
 
         // write data over telnet
