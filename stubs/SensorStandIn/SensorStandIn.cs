@@ -18,7 +18,7 @@ namespace Stubs
     {
         private const int NUM_GAGES = 6;
         private static readonly String[][] filters =
-            { new[] { "0", "No filter" }, new[] { "1", "838 Hz" }, new[] { "3", "93 Hz" }, new[] { "12", "2.5 Hz" } };
+            { new[] { "0", "No filter" }, new[] { "3", "360 Hz" }, new[] { "5", "90 Hz" }, new[] { "12", "5 Hz" } };
 
         private readonly IPAddress address;
         private readonly String type;
