@@ -331,9 +331,12 @@ namespace MiteDor
             StringBuilder sb = new StringBuilder();
             do
             {
-                // Blocks until a newline arrives; ReadByte returns -1 on a closed stream, which is
-                // appended as a char and never ends the line.
-                sb.Append((char)telnetSocket.GetStream().ReadByte());
+                // Blocks until a newline arrives; ReadByte returns -1 once the sensor has closed
+                // the connection, which gives null as for a socket no longer connected.
+                int input = telnetSocket.GetStream().ReadByte();
+                if (input == -1)
+                    return null;
+                sb.Append((char)input);
             } while (!sb.ToString().EndsWith("\n"));
             return sb.ToString();
         }

@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using MiteDor;
 using Stubs;
 using Xunit;
@@ -273,6 +274,17 @@ namespace MiteDor.Tests
             IxleDex sensor = new NetFTSensor("127.0.0.15");
             standIn.Stop();
             Assert.Throws<SocketException>(() => sensor.streamGage());
+        }
+
+        [Fact]
+        public void StopStreamingReturnsWhenTheAxiaHasClosedTheTelnetSession()
+        {
+            SensorStandIn standIn = Sensors.Start("127.0.0.16", "Axia");
+            IxleDex sensor = new NetFTSensor("127.0.0.16");
+            sensor.streamGage();
+            Sensors.WaitForFrame(sensor, Sensors.GageFrame);
+            standIn.Stop();
+            Assert.True(Task.Run(sensor.stopStreaming).Wait(3000));
         }
 
         [Fact]

@@ -262,7 +262,7 @@ namespace Stubs
             send(stream, "password: ");
             readLine(stream);
             send(stream, ">");
-            while (true)
+            while (running)
             {
                 String line = readLine(stream);
                 if (!line.StartsWith("c "))
@@ -270,8 +270,8 @@ namespace Stubs
                 send(stream, line + "\r\nGage counts in hex, then two status fields; a blank line stops\r\n"
                     + "G0     G1     G2     G3     G4     G5     S0 S1\r\n"
                     + "------ ------ ------ ------ ------ ------ -- --\r\n\r\n");
-                // 24-bit two's complement values, until a blank line arrives
-                while (!stream.DataAvailable || readLine(stream).Length > 0)
+                // 24-bit two's complement values, until a blank line arrives or the stand-in stops
+                while (running && (!stream.DataAvailable || readLine(stream).Length > 0))
                 {
                     send(stream, ">" + String.Join(" ", gageCounts.Select(c => (c & 0xFFFFFF).ToString("X6"))) + " 00 00\r\n");
                     Thread.Sleep(1000 / rate());
