@@ -507,7 +507,13 @@ namespace MiteDor
                                         line += (this.readings[i] / m_CountsTorque) + ", ";
                                 }
                                 line += tPC.ToString(format) + ", ";
-                                this.streamWriter.WriteLine(line);
+                                // The write holds the lock that the log is closed under, so the
+                                // log is not closed partway through a line.
+                                lock (this.threadLock)
+                                {
+                                    if (logging)
+                                        this.streamWriter.WriteLine(line);
+                                }
                             }
                         }
                     }
@@ -600,14 +606,17 @@ namespace MiteDor
 
         public void stopLogData()
         {
-            try
+            lock (threadLock)
             {
-                logging = false;
-                this.streamWriter.Close();
-            }
-            catch (NullReferenceException)
-            {
-                return;
+                try
+                {
+                    logging = false;
+                    this.streamWriter.Close();
+                }
+                catch (NullReferenceException)
+                {
+                    return;
+                }
             }
         }
         
