@@ -67,9 +67,9 @@ namespace MiteDor
             }
             catch (Exception ex)
             {
-                // A bad address is only reported here; netFt then stays null and the calibration
-                // reads below throw NullReferenceException.
+                // A bad address is reported here and the construction fails with it.
                 Console.WriteLine("Exception: " + ex.Message);
+                throw;
             }
 
             // initialize background worker

@@ -295,7 +295,7 @@ namespace MiteDor.Tests
             Console.SetOut(output);
             try
             {
-                Assert.Throws<NullReferenceException>(() => new NetFTSensor("sensor.local"));
+                Assert.Throws<FormatException>(() => new NetFTSensor("sensor.local"));
             }
             finally
             {
