@@ -99,11 +99,16 @@ namespace MiteDor
 
             HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
             if (HttpStatusCode.OK != resp.StatusCode) // HTTP = 200
+            {
+                resp.Close();
                 throw new Exception("Bad response to requesting " + url + ": " + resp.StatusCode.ToString());
+            }
 
             // Get the response
             StreamReader respReader = new StreamReader(resp.GetResponseStream(), Encoding.ASCII);
             String pageData = respReader.ReadToEnd();
+            respReader.Close();
+            resp.Close();
             // The sensor type is taken from the settings page text; if neither name appears it
             // stays null and streamGage throws on sensorType.Equals.
             if (pageData.Contains("Net F/T"))
@@ -661,11 +666,16 @@ namespace MiteDor
 
             HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
             if (HttpStatusCode.OK != resp.StatusCode) // HTTP = 200
+            {
+                resp.Close();
                 throw new Exception("Bad response to requesting " + url + ": " + resp.StatusCode.ToString());
+            }
 
             // Get the response
             StreamReader respReader = new StreamReader(resp.GetResponseStream(), Encoding.ASCII);
             String pageData = respReader.ReadToEnd();
+            respReader.Close();
+            resp.Close();
 
             // Get list box
             Regex dropListRegex = new Regex(
@@ -707,9 +717,6 @@ namespace MiteDor
                 filterIndexes[i] = index;
                 optionMatch = optionMatch.NextMatch();
             }
-
-            resp.GetResponseStream().Close();
-            resp.Close();
 
             return output;
         }
