@@ -389,11 +389,10 @@ namespace MiteDor
                                         telnetSocket.GetStream().WriteByte((byte)inputoption);
                                     }
                                     break;
-                                // A doubled 255 is an escaped data byte; Append(int) adds the
-                                // decimal text "255" rather than the character.
+                                // A doubled 255 is an escaped data byte
                                 case 255:
                                     {
-                                        sb.Append(inputverb);
+                                        sb.Append((char)inputverb);
                                     }
                                     break;
                                 default:
