@@ -228,8 +228,8 @@ namespace MiteDor
                 usingTelnet = false;
                 stopStreaming();
                 
-                // RDT request header 0x1234 followed by command 2 with a sample count of zero,
-                // which requests continuous output.
+                // RDT request header 0x1234 followed by command 0x0102, gage output, with a sample
+                // count of zero, which requests continuous output.
                 Byte[] command = new Byte[] { 0x12, 0x34, 1, 2, 
                                                  0, 0, 0, 0 };
                 udpcReadData.Send(command, 8, ipeNetFT);
