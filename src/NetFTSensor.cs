@@ -99,10 +99,7 @@ namespace MiteDor
 
             HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
             if (HttpStatusCode.OK != resp.StatusCode) // HTTP = 200
-            {
-                resp.Close();
                 throw new Exception("Bad response to requesting " + url + ": " + resp.StatusCode.ToString());
-            }
 
             // Get the response
             StreamReader respReader = new StreamReader(resp.GetResponseStream(), Encoding.ASCII);
@@ -665,10 +662,7 @@ namespace MiteDor
 
             HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
             if (HttpStatusCode.OK != resp.StatusCode) // HTTP = 200
-            {
-                resp.Close();
                 throw new Exception("Bad response to requesting " + url + ": " + resp.StatusCode.ToString());
-            }
 
             // Get the response
             StreamReader respReader = new StreamReader(resp.GetResponseStream(), Encoding.ASCII);
