@@ -229,7 +229,7 @@ namespace MiteDor
                 // count of zero, which requests continuous output.
                 Byte[] command = new Byte[] { 0x12, 0x34, 1, 2, 
                                                  0, 0, 0, 0 };
-                udpcReadData.Send(command, 8, ipeNetFT);
+                udpcReadData.Send(command, command.Length, ipeNetFT);
                 // Waits for the first reply, which also rebinds ipeNetFT to the sender; with the
                 // 100 ms receive timeout a silent sensor raises SocketException here.
                 udpcReadData.Receive(ref ipeNetFT);
@@ -540,7 +540,7 @@ namespace MiteDor
                             int[] results = new int[nums.Length - 2];
 
                             //Remove status bytes
-                            for (int i = 0; i < 6; i++)
+                            for (int i = 0; i < NUM_GAGES; i++)
                             {
                                 int value = Convert.ToInt32(nums[i], 16);
 
@@ -635,7 +635,7 @@ namespace MiteDor
 
             UInt32 rateUInt = (UInt32)rate;
             netFt.writeSamplingRate(rateUInt);
-            rdtRate = (UInt32)rate;
+            rdtRate = rateUInt;
 
             if (wasBusy)
             {
