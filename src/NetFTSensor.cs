@@ -303,7 +303,7 @@ namespace MiteDor
         public void Write(string cmd)
         {
             if (!telnetSocket.Connected) return;
-            // The pattern is the literal text backslash-zero-x-F-F, not the byte 0xFF, so no
+            // The pattern is a NUL character followed by the text xFF, not the byte 0xFF, so no
             // telnet data escaping happens on this path.
             byte[] buf = System.Text.ASCIIEncoding.ASCII.GetBytes(cmd.Replace("\0xFF", "\0xFF\0xFF"));
             telnetSocket.GetStream().Write(buf, 0, buf.Length);
@@ -370,9 +370,9 @@ namespace MiteDor
                                         int inputoption = telnetSocket.GetStream().ReadByte();
                                         if (inputoption == -1) break;
                                         telnetSocket.GetStream().WriteByte(255);
-                                        // Option 3 gets WILL in answer to DO and DO in answer to
-                                        // WILL or WONT; every other option gets WONT in answer to
-                                        // DO and DONT otherwise.
+                                        // Option 3 gets WILL in answer to DO and DO otherwise;
+                                        // every other option gets WONT in answer to DO and DONT
+                                        // otherwise.
                                         if (inputoption == 3)
                                         {
                                             telnetSocket.GetStream().WriteByte(
@@ -536,7 +536,7 @@ namespace MiteDor
                                 StringSplitOptions.RemoveEmptyEntries);
                             // The telnet line holds six hex gage values followed by two status
                             // fields, so the array is sized for the six gages; a line with fewer
-                            // than eight fields makes this negative and throws.
+                            // than eight fields throws.
                             int[] results = new int[nums.Length - 2];
 
                             //Remove status bytes

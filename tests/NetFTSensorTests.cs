@@ -1,5 +1,5 @@
-// The jobs of NetFTSensor, each driven as its callers do against the stand-in sensor running in
-// process; each test class has a stand-in of its own on its own loopback address.
+// The operations of NetFTSensor, each driven as its callers do against the stand-in sensor
+// running in process; each test class has a stand-in of its own on its own loopback address.
 using System;
 using System.Diagnostics;
 using System.IO;
